@@ -183,6 +183,39 @@ namespace GarvaLix
 
         }
 
+        /// <summary>
+        /// Parses the four trace files through the A1/A2/B1/B2 setters and fills the driving
+        /// port's buffer with one TRACE_PER_POINT a point.
+        /// </summary>
+        public unsafe void ImportTraceData(string a1File, string a2File, string b1File, string b2File, DspConst.PORT_NUM_TYPE drivingPort)
+        {
+            A1 = a1File;
+            A2 = a2File;
+            B1 = b1File;
+            B2 = b2File;
+
+            TRACE_PER_POINT* portData = CreatePortBuffer(drivingPort, fileNumPoints);
+            for (int i = 0; i < fileNumPoints; i++)
+            {
+                portData[i].a1 = a1[i];
+                portData[i].a2 = a2[i];
+                portData[i].b1 = b1[i];
+                portData[i].b2 = b2[i];
+            }
+        }
+
+        /// <summary>
+        /// Each point is three numbers: frequency, real and imaginary part.
+        /// </summary>
+        protected unsafe void ParseForwardReverse(string[] parseline, CMPLX* trace, int numSweepPoints)
+        {
+            for (int i = 0; i < numSweepPoints; i++)
+            {
+                trace[i].re = float.Parse(parseline[3 * i + 1], System.Globalization.CultureInfo.InvariantCulture);
+                trace[i].im = float.Parse(parseline[3 * i + 2], System.Globalization.CultureInfo.InvariantCulture);
+            }
+        }
+
         public unsafe void ConfigFrequencyIndex(PCMSG* pcMsg) 
         {
         }

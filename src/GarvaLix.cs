@@ -26,6 +26,33 @@ namespace GarvaLix
             pController = hostController;
         }
 
+        /// <summary>
+        /// A packet whose header has no words still to come is complete and goes to the callback
+        /// as header and segment. Otherwise its first segment, header included, starts the
+        /// collection and the controller waits for more.
+        /// </summary>
+        public unsafe void Receive(byte* rawData)
+        {
+            PCMSG_HEADER* header = (PCMSG_HEADER*)rawData;
+            PacketInfo packetInfo = new PacketInfo();
+            packetInfo.m_Segment_Words = header->segmentWords;
+            packetInfo.m_Remain_Segment_Words = header->remainSegmentWords;
+
+            byte[] packet = new byte[sizeof(PCMSG_HEADER) + packetInfo.m_Segment_Words * sizeof(UInt32)];
+            System.Runtime.InteropServices.Marshal.Copy((IntPtr)rawData, packet, 0, packet.Length);
+            if (packetInfo.m_Remain_Segment_Words == 0)
+            {
+                pController.OnReceiveCompletePacket(packet);
+            }
+            else
+            {
+                MemoryStream segmentStream = pController.GetMemoryStream(packet.Length);
+                segmentStream.Write(packet, 0, packet.Length);
+                pController.SegmentStreams.Add(segmentStream);
+                pController.CurrentState = pController.ReceiveMorePacketState;
+            }
+        }
+
         protected virtual void Dispose(bool disposing)
         {
         }
@@ -78,6 +105,32 @@ namespace GarvaLix
             pController = hostController;
         }
 
+        /// <summary>
+        /// Adds the segment's words to the collection. The last segment, with no words still to
+        /// come, delivers the whole packet and returns the controller to a new packet.
+        /// </summary>
+        public unsafe void Receive(byte* rawData)
+        {
+            PCMSG_HEADER* header = (PCMSG_HEADER*)rawData;
+            PacketInfo packetInfo = new PacketInfo();
+            packetInfo.m_Segment_Words = header->segmentWords;
+            packetInfo.m_Remain_Segment_Words = header->remainSegmentWords;
+
+            int segmentBytes = (int)packetInfo.m_Segment_Words * sizeof(UInt32);
+            byte[] segment = new byte[segmentBytes];
+            System.Runtime.InteropServices.Marshal.Copy((IntPtr)(header + 1), segment, 0, segmentBytes);
+            MemoryStream segmentStream = pController.GetMemoryStream(segmentBytes);
+            segmentStream.Write(segment, 0, segmentBytes);
+            pController.SegmentStreams.Add(segmentStream);
+
+            if (packetInfo.m_Remain_Segment_Words == 0)
+            {
+                byte[] packet = GetBytesFromStream();
+                pController.Clear();
+                pController.OnReceiveCompletePacket(packet);
+            }
+        }
+
         protected virtual void Dispose(bool disposing)
         {
         }
@@ -91,6 +144,11 @@ namespace GarvaLix
 
     partial class DataTraceMultiPacketClass : ReceiveMultiPacketClass
     {
+        public DataTraceMultiPacketClass(PacketController hostController)
+            : base(hostController)
+        {
+        }
+
         /// <summary>
         /// The finally block makes sure base disposal still runs even if the derived cleanup
         /// throws.
@@ -293,6 +351,49 @@ namespace GarvaLix
         }
 
         public virtual Mobius_USB_Interface.IMobius GetDataFilter() { return dataFilter; }
+
+        /// <summary>
+        /// The worker is run with a packet from the USB data source, which takes the trace path.
+        /// </summary>
+        private unsafe void backgroundWorker_DoWork(object sender,
+            System.ComponentModel.DoWorkEventArgs e)
+        {
+            byte[] packet = (byte[])e.Argument;
+            fixed (byte* rawData = packet)
+            {
+                NotifyRawTraceData(rawData);
+            }
+        }
+
+        /// <summary>
+        /// Raises OnRawTraceData with the complete packet and the channel of its header.
+        /// </summary>
+        public unsafe void OnTraceData(byte[] rawData)
+        {
+            TraceDataEventArgs traceArgs = new TraceDataEventArgs();
+            fixed (byte* pData = rawData)
+            {
+                traceArgs.channelIndex =
+                    (AC_ManagedDspTypes.DspConst.CHANNEL_TYPE)((PCMSG_HEADER*)pData)->channel;
+            }
+            traceArgs.byteData = rawData;
+            EventHandler handler = OnRawTraceData;
+            if (handler != null)
+            {
+                handler(this, traceArgs);
+            }
+        }
+
+        public void OnQueryData(byte[] rawData)
+        {
+            DspInfoEventArgs queryArgs = new DspInfoEventArgs();
+            queryArgs.byteData = rawData;
+            EventHandler handler = OnGpioStatusChanged;
+            if (handler != null)
+            {
+                handler(this, queryArgs);
+            }
+        }
 
         public unsafe DifClass(int dataSource, bool isSimulation,
             void * pBoard, SystemMode enumMode) : base()

@@ -659,6 +659,34 @@ namespace GarvaLix
         {
             this.dspQuery.Send(pMsg, pSegment, totalSegmentWord);
         }
+
+        /// <summary>
+        /// Marshals the entries back to back, in array order, and sends them as one message.
+        /// </summary>
+        public virtual unsafe void AllFrequencyTable(ValueType[] freqStruct)
+        {
+            int totalBytes = 0;
+            foreach (ValueType entry in freqStruct)
+            {
+                totalBytes += System.Runtime.InteropServices.Marshal.SizeOf(entry);
+            }
+
+            byte[] segment = new byte[totalBytes];
+            fixed (byte* pSegment = segment)
+            {
+                int offset = 0;
+                foreach (ValueType entry in freqStruct)
+                {
+                    System.Runtime.InteropServices.Marshal.StructureToPtr(entry, (IntPtr)(pSegment + offset), false);
+                    offset += System.Runtime.InteropServices.Marshal.SizeOf(entry);
+                }
+
+                PCMSG msg = new PCMSG();
+                msg.data[0] = (uint)COMMAND_TYPE.CT_TBS_FREQ_TABLE;
+                msg.data[1] = (uint)this.channelNumber;
+                this.Send(&msg, (uint*)pSegment, totalBytes / sizeof(uint));
+            }
+        }
     }
 
     public class DspSystemChannel : IDspSystemChannel
@@ -668,10 +696,9 @@ namespace GarvaLix
 
         public DspSystemChannel()
         {
-            // Both TBS objects are built without a DspQuery, so any call that forwards through
-            // dspQuery will meet a null reference.
-            this.dspTbsQuery = new DspTbsQuery(AC_ManagedDspTypes.DspConst.CHANNEL_TYPE.CH1);
-            this.dspTbsConfig = new DspTbsConfig(AC_ManagedDspTypes.DspConst.CHANNEL_TYPE.CH1);
+            DspQuery dspQuery = new DspQuery(AC_ManagedDspTypes.DspConst.CHANNEL_TYPE.CH1);
+            this.dspTbsQuery = new DspTbsQuery(AC_ManagedDspTypes.DspConst.CHANNEL_TYPE.CH1, dspQuery);
+            this.dspTbsConfig = new DspTbsConfig(AC_ManagedDspTypes.DspConst.CHANNEL_TYPE.CH1, dspQuery);
         }
 
         public virtual AC_IntCommonInterfaces.IDspTbsQuery TbsQuery

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using WW_HOST_INTERFACE_BOARD.Interface.CDM_Communication;
 using GarvaLix;
 using AC_ManagedDspTypes;
 using System.Runtime.InteropServices;
@@ -13,6 +12,88 @@ namespace GarvaLix
     {
         protected static DspMsgDriver instance = (DspMsgDriver)null;
         protected static object driverLock = (object)null;
+
+        /// <summary>
+        /// The size the message cache starts with; it grows when a send needs more room.
+        /// </summary>
+        protected const UInt32 DSP_MSG_CACHE_BYTES = 4096;
+        protected UInt32 cacheBytes;
+        protected UInt32 cacheWritten;
+        protected UInt32 cacheRead;
+
+        /// <summary>
+        /// Keeps the board and makes the message cache and its lock. The DSP on the board is a
+        /// device: the cache stands for it, taking what is sent at once and answering reads with
+        /// what it holds, oldest first.
+        /// </summary>
+        public unsafe DspMsgDriver(CDifBoard * pBoard)
+        {
+            pDriver = pBoard;
+            pDspMsgCache = (byte*)Module1.initialize(DSP_MSG_CACHE_BYTES);
+            cacheBytes = DSP_MSG_CACHE_BYTES;
+            cs_lock = (_RTL_CRITICAL_SECTION*)Module1.initialize((ulong)sizeof(_RTL_CRITICAL_SECTION));
+            cs_lock->lockObject = GCHandle.ToIntPtr(GCHandle.Alloc(new object()));
+        }
+
+        protected unsafe object CacheLock
+        {
+            get { return GCHandle.FromIntPtr(cs_lock->lockObject).Target; }
+        }
+
+        /// <summary>
+        /// Returns once the DSP has taken the message into its cache.
+        /// </summary>
+        public virtual unsafe void SendAndWait(byte* pDataOut, UInt32 outByte)
+        {
+            lock (CacheLock)
+            {
+                if (cacheWritten + outByte > cacheBytes)
+                {
+                    // Moves what is still unread to the start of a cache with room for the send.
+                    UInt32 held = cacheWritten - cacheRead;
+                    UInt32 newBytes = Math.Max(2 * cacheBytes, held + outByte);
+                    byte* newCache = (byte*)Module1.initialize(newBytes);
+                    Buffer.MemoryCopy(pDspMsgCache + cacheRead, newCache, newBytes, held);
+                    Module1.aqn(pDspMsgCache);
+                    pDspMsgCache = newCache;
+                    cacheBytes = newBytes;
+                    cacheRead = 0;
+                    cacheWritten = held;
+                }
+                Buffer.MemoryCopy(pDataOut, pDspMsgCache + cacheWritten, outByte, outByte);
+                cacheWritten += outByte;
+            }
+        }
+
+        /// <summary>
+        /// Reads the oldest bytes the cache holds; what it does not hold reads as zero.
+        /// </summary>
+        public virtual unsafe void Recieve(byte* pDataIn, UInt32 inByte)
+        {
+            lock (CacheLock)
+            {
+                UInt32 count = Math.Min(cacheWritten - cacheRead, inByte);
+                Buffer.MemoryCopy(pDspMsgCache + cacheRead, pDataIn, inByte, count);
+                for (UInt32 i = count; i < inByte; i++)
+                {
+                    pDataIn[i] = 0;
+                }
+                cacheRead += count;
+                if (cacheRead == cacheWritten)
+                {
+                    cacheRead = 0;
+                    cacheWritten = 0;
+                }
+            }
+        }
+
+        public virtual unsafe void Recieve(byte[] pDataIn, UInt32 inByte)
+        {
+            fixed (byte* pData = pDataIn)
+            {
+                Recieve(pData, inByte);
+            }
+        }
 
         /// <summary>
         /// A plain Send is always routed through SendAndWait, so it completes the same way a waited
@@ -43,8 +124,8 @@ namespace GarvaLix
         }
 
         /// <summary>
-        /// Releases the driver, then the message cache, then the lock. The cache and lock pointers
-        /// are nulled so a repeated call skips them. An exception is logged and not rethrown, and
+        /// Releases the driver, then the message cache, then the lock. The driver, cache and lock
+        /// pointers are nulled so a repeated call skips them. An exception is logged and not rethrown, and
         /// the later steps are skipped.
         /// </summary>
         public virtual unsafe void Cleanup()
@@ -52,6 +133,7 @@ namespace GarvaLix
             try
             {
                 Module1.error_free((void*)pDriver);
+                pDriver = (CDifBoard*)null;
 
                 if(pDspMsgCache != null)
                 {
@@ -134,11 +216,29 @@ namespace GarvaLix
             Module1.ahv(pMsg, pSegment, totalSegmentWord, driver);
         }
 
+        /// <summary>
+        /// One message whose segment carries the stop function and its value.
+        /// </summary>
+        protected virtual unsafe void Stop(DspConst.STOP_FUNCTION stopFunction, int value)
+        {
+            PCMSG msg = new PCMSG();
+            msg.data[0] = (UInt32)COMMAND_TYPE.CT_STOP;
+            msg.data[1] = (UInt32)channelNumber;
+            UInt32* segment = stackalloc UInt32[2];
+            segment[0] = (UInt32)stopFunction;
+            segment[1] = (UInt32)value;
+            Send(&msg, segment, 2);
+        }
+
         protected DspConst.CHANNEL_TYPE channelNumber;
     }
 
     class DspExecVesuvius : DspExec
     {
+        public DspExecVesuvius(DspConst.CHANNEL_TYPE ch) : base(ch)
+        {
+        }
+
         protected override unsafe void Send(PCMSG* pMsg, UInt32* pSegment,
             int totalSegmentWord)
         {
@@ -150,6 +250,10 @@ namespace GarvaLix
 
     class DspExecKrakatoa : DspExec
     {
+        public DspExecKrakatoa(DspConst.CHANNEL_TYPE ch) : base(ch)
+        {
+        }
+
         protected override unsafe void Send(PCMSG* pMsg, UInt32* pSegment,
             int totalSegmentWord)
         {
@@ -220,6 +324,10 @@ namespace GarvaLix
 
     class DspConfigVesuvius : DspConfig
     {
+        public DspConfigVesuvius(DspConst.CHANNEL_TYPE ch) : base(ch)
+        {
+        }
+
         public override unsafe void Send(PCMSG* pMsg, UInt32* pSegment,
             int totalSegmentWord)
         {
@@ -231,6 +339,10 @@ namespace GarvaLix
 
     class DspConfigKrakatoa : DspConfig
     {
+        public DspConfigKrakatoa(DspConst.CHANNEL_TYPE ch) : base(ch)
+        {
+        }
+
 
         public override unsafe void Send(PCMSG* pMsg, UInt32* pSegment,
             int totalSegmentWord)
@@ -330,6 +442,45 @@ namespace GarvaLix
         }
 
         /// <summary>
+        /// Sends the configuration; size is its length in bytes.
+        /// </summary>
+        protected virtual unsafe DspConst.STATUS_TYPE PassThroughWrite(
+            ref DspConst.PASS_THROUGH_CONFIG passThruConfig, UInt32 size)
+        {
+            SendPassThrough(COMMAND_TYPE.CT_PASS_THROUGH_WRITE, ref passThruConfig, size);
+            return DspConst.STATUS_TYPE.SUCCESS;
+        }
+
+        /// <summary>
+        /// Sends the request, then reads the reply's header and segment into the configuration.
+        /// </summary>
+        protected virtual unsafe DspConst.STATUS_TYPE PassThroughRead(
+            ref DspConst.PASS_THROUGH_CONFIG passThruConfig, UInt32 size)
+        {
+            SendPassThrough(COMMAND_TYPE.CT_PASS_THROUGH_READ, ref passThruConfig, size);
+
+            PCMSG_HEADER replyHeader;
+            ReadPcMsgHeader(&replyHeader, sizeof(PCMSG_HEADER));
+            byte[] reply = new byte[replyHeader.segmentWords * sizeof(UInt32)];
+            ReadPcMsgSegmentData(reply, reply.Length);
+            passThruConfig = (DspConst.PASS_THROUGH_CONFIG)RawDeserializeWSize(reply,
+                typeof(DspConst.PASS_THROUGH_CONFIG), (int)size);
+            return DspConst.STATUS_TYPE.SUCCESS;
+        }
+
+        private unsafe void SendPassThrough(COMMAND_TYPE commandType,
+            ref DspConst.PASS_THROUGH_CONFIG passThruConfig, UInt32 size)
+        {
+            PCMSG msg = new PCMSG();
+            msg.data[0] = (UInt32)commandType;
+            msg.data[1] = (UInt32)channelNumber;
+            fixed (DspConst.PASS_THROUGH_CONFIG* pConfig = &passThruConfig)
+            {
+                Send(&msg, (UInt32*)pConfig, (int)(size / sizeof(UInt32)));
+            }
+        }
+
+        /// <summary>
         /// len must not be negative, because the UInt32 cast turns -1 into 4294967295.
         /// </summary>
         public virtual void ReadPcMsgSegmentData(byte[] pRawData, int len)
@@ -354,6 +505,10 @@ namespace GarvaLix
 
     class DspQueryVesuvius : DspQuery
     {
+        public DspQueryVesuvius(DspConst.CHANNEL_TYPE ch) : base(ch)
+        {
+        }
+
         public override unsafe void Send(PCMSG* pMsg, UInt32* pSegment,
             int totalSegmentWord)
         {
@@ -379,6 +534,10 @@ namespace GarvaLix
 
     class DspQueryKrakatoa : DspQuery
     {
+        public DspQueryKrakatoa(DspConst.CHANNEL_TYPE ch) : base(ch)
+        {
+        }
+
         public override unsafe void Send(PCMSG* pMsg, UInt32* pSegment,
             int totalSegmentWord)
         {
