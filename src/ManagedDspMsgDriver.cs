@@ -125,8 +125,8 @@ namespace GarvaLix
 
         /// <summary>
         /// Releases the driver, then the message cache, then the lock. The driver, cache and lock
-        /// pointers are nulled so a repeated call skips them. An exception is logged and not rethrown, and
-        /// the later steps are skipped.
+        /// pointers are nulled so a repeated call skips them. An exception is logged and not
+        /// rethrown, and the later steps are skipped.
         /// </summary>
         public virtual unsafe void Cleanup()
         {
