@@ -109,10 +109,13 @@ namespace GarvaLix
         protected unsafe int  ParseRawDataFile(string value, TRs tr)
         {
             this.timer.Enabled = false;
-            System.IO.StreamReader reader=new System.IO.StreamReader(value);
-            string whole = reader.ReadToEnd();
+            string whole;
+            using (System.IO.StreamReader reader=new System.IO.StreamReader(value))
+            {
+                whole = reader.ReadToEnd();
+            }
 
-            char[] delimiters = new char[] {' ',' ',' ',' '};
+            char[] delimiters = new char[] {' ','\t','\r','\n'};
             string[] allParseline = whole.Split(delimiters);
 
             // remove empty
@@ -253,6 +256,12 @@ namespace GarvaLix
 
             Module1.delete((void*)port2Data);
             port2Data = (TRACE_PER_POINT*)0;
+
+            Module1.delete((void*)port3Data);
+            port3Data = (TRACE_PER_POINT*)0;
+
+            Module1.delete((void*)port4Data);
+            port4Data = (TRACE_PER_POINT*)0;
         }
 
         public unsafe TRACE_PER_POINT* CreatePortBuffer(DspConst.PORT_NUM_TYPE drivingPort,Int32 numPoints)
@@ -402,6 +411,7 @@ namespace GarvaLix
                 try
                 {
                     Module1.delete((void*)a1);
+                    Module1.delete((void*)a2);
                     Module1.delete((void*)b1);
                     Module1.delete((void*)b2);                   
                     Module1.delete((void*)b3);
@@ -412,6 +422,10 @@ namespace GarvaLix
                     port1Data = (TRACE_PER_POINT*)0;
                     Module1.delete((void*)port2Data);
                     port2Data = (TRACE_PER_POINT*)0;                   
+                    Module1.delete((void*)port3Data);
+                    port3Data = (TRACE_PER_POINT*)0;
+                    Module1.delete((void*)port4Data);
+                    port4Data = (TRACE_PER_POINT*)0;
                 }                
                 finally
                 {

@@ -303,11 +303,10 @@ namespace GarvaLix
     public partial class DifClass : System.IDisposable, IDif
     {
         /// <summary>
-        /// isStarted is static, so it is shared by every DifClass instance, and each constructor
-        /// resets it to false.
+        /// isStarted belongs to each DifClass instance, and each constructor sets it to false.
         /// </summary>
         protected static DifClass instance = (DifClass) null;
-        private static bool isStarted = false;
+        private bool isStarted = false;
         PacketController TracepacketController;
         PacketController InfoPacketController;
         PacketController QueryReturnDataPacketController;
@@ -403,14 +402,14 @@ namespace GarvaLix
             difBoard = pBoard;
 
             // With a dataSource of zero or less, no bridge is built and dataFilter stays null.
-            // SetDeviceIdx and a second Start then have no filter to call.
+            // SetDeviceIdx then has no filter to call.
             if (dataSource > 0)
             {
                 CreateYodaBridge(dataSource, enumMode);
             }
 			
             TracepacketController = new PacketController(
-                COMMAND_TYPE.CT_INFO, isSimulation);
+                COMMAND_TYPE.CT_DATA_TRACE, isSimulation);
             TracepacketController.OnReceiveCompletePacket =
                 new ReceiveCompletePacketCallBack(OnTraceData);
 
@@ -651,7 +650,7 @@ namespace GarvaLix
             }
             else
             {
-                bool isMobiusStarted = dataFilter.IsStarted;
+                bool isMobiusStarted = dataFilter != null && dataFilter.IsStarted;
             }
         }
 

@@ -42,8 +42,8 @@ namespace GarvaLix
 			}
 			else if (h.DataSource > 0)
 			{
-				// Uses the difClass field directly, so it must already have been created by an
-				// earlier GetDifClass call or this throws NullReferenceException.
+				// GetDifClass makes the difClass field that the data filter is taken from.
+				GetDifClass();
 				iDspConfig = new DspConfig(difClass.GetDataFilter());
 				var dspExec = new DspExec(difClass.GetDataFilter(), iDspConfig);
 				var iDspQuery = new DspQuery(difClass.GetDataFilter());

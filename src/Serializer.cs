@@ -20,11 +20,11 @@ namespace GarvaLix
         {
             get
             {
-                return (this.pathName);
+                return (this.fileName);
             }
             set
             {
-                this.pathName = value;
+                this.fileName = value;
             }
         }
 
@@ -70,7 +70,6 @@ namespace GarvaLix
             try 
             {
                 formatter.Serialize(SaveFileStream, stuff);
-                SaveFileStream.Close();
              }
             catch (SerializationException e) 
             {
@@ -82,6 +81,10 @@ namespace GarvaLix
                 Console.WriteLine(e.Message);
                 throw;
             }
+            finally
+            {
+                SaveFileStream.Close();
+            }
 #pragma warning restore 618
 
         }
@@ -91,6 +94,7 @@ namespace GarvaLix
             System.IO.Stream readFileStream;
             System.Runtime.Serialization.IFormatter formatter =
                 new System.Runtime.Serialization.Formatters.Soap.SoapFormatter();
+            formatter.Binder = new SingleTypeBinder();
 
 #pragma warning disable 618
             readFileStream = new System.IO.FileStream(this.pathName+this.fileName+".xml",   System.IO.FileMode.Open, System.IO.FileAccess.Read);
@@ -98,7 +102,6 @@ namespace GarvaLix
             try 
             {
                 readStuff = (T)formatter.Deserialize(readFileStream);
-                readFileStream.Close();
             }
             catch (SerializationException e) 
             {
@@ -110,8 +113,27 @@ namespace GarvaLix
                 Console.WriteLine(e.Message);
                 throw;
             }
+            finally
+            {
+                readFileStream.Close();
+            }
 #pragma warning restore 618
             return (readStuff);
+        }
+
+        /// <summary>
+        /// Lets the formatter make no type but T, so a file can hold nothing else.
+        /// </summary>
+        private sealed class SingleTypeBinder : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                if (typeName == typeof(T).FullName)
+                {
+                    return typeof(T);
+                }
+                throw new SerializationException("Unexpected type " + typeName);
+            }
         }
 
         public System.Runtime.Serialization.IFormatter GetFormatter()

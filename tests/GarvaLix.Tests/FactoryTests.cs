@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.Serialization;
 using System.Threading;
 using AC_IntCommonInterfaces;
 using GarvaLix;
@@ -31,6 +32,40 @@ namespace GarvaLix.Tests
                 Assert.Equal(3, factory.DataSource());
                 Assert.True(factory.IsFakeMeasData());
                 Assert.True(factory.IsBypassPhaseLckCheck());
+            }
+        }
+
+        [Serializable]
+        public class NotAConfig
+        {
+            public static bool Made;
+            [OnDeserialized] private void Deserialized(StreamingContext context) { Made = true; }
+        }
+
+        [Fact]
+        public void SerializerReadsOnlyAHamConfigAndFromTheFileThatFileNameChooses()
+        {
+            EnterConfigFolder(UsbConfig());
+            Serializer<HamConfig> serializer = new Serializer<HamConfig>("Other");
+            serializer.FileName = "HamConfig";
+            Assert.Equal(2, serializer.Deserialize().DataSource);
+
+            EnterConfigFolder(new NotAConfig());
+            Assert.ThrowsAny<SerializationException>(() => new HamClassFactoryKrakatoa());
+            Assert.False(NotAConfig.Made);
+        }
+
+        [Fact]
+        public void DifWithoutADataSourceStartsTwice()
+        {
+            HamConfig config = UsbConfig();
+            config.DataSource = 0;
+            EnterConfigFolder(config);
+            using (CHamClassFactory factory = new HamClassFactoryKrakatoa())
+            {
+                IDif dif = factory.GetDifClass();
+                dif.Start();
+                dif.Start();
             }
         }
 

@@ -109,6 +109,22 @@ namespace GarvaLix.Tests
         }
 
         [Fact]
+        public unsafe void TraceFileMayHoldAPointALine()
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, "1e9 0.5 -0.25\r\n2e9 1.5 -1.25\n");
+            using (DifTestClass dif = new DifTestClass(SystemMode.KRAKATOA_MODE))
+            {
+                dif.ImportTraceData(file, file, file, file, AC_ManagedDspTypes.DspConst.PORT_NUM_TYPE.PORT_1);
+                Assert.Equal(2, DifTestClass.fileNumPoints);
+                TRACE_PER_POINT* points = dif.GetPortBuffer(AC_ManagedDspTypes.DspConst.PORT_NUM_TYPE.PORT_1);
+                Assert.Equal(1.5f, points[1].b2.re);
+                Assert.Equal(-1.25f, points[1].b2.im);
+            }
+            File.Delete(file);
+        }
+
+        [Fact]
         public void MissingTraceFileFailsWithTheReadersError()
         {
             HamConfig config = new HamConfig();

@@ -43,7 +43,7 @@ namespace GarvaLix.Tests
         /// <summary>
         /// Makes a new working folder holding only a HamConfig.xml written as the factory writes it.
         /// </summary>
-        protected static void EnterConfigFolder(HamConfig config)
+        protected static void EnterConfigFolder(object config)
         {
             string folder = Path.Combine(Path.GetTempPath(), "garvalix-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
