@@ -178,7 +178,7 @@ namespace GarvaLix
         {
             if (this.dspMsgDriver == null)
             {
-                Module1.error_free(this.pDifBoard);
+                Module1.FreeDifBoard(this.pDifBoard);
                 this.pDifBoard = null;
             }
         }

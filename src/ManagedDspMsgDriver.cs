@@ -54,7 +54,7 @@ namespace GarvaLix
                     UInt32 newBytes = Math.Max(2 * cacheBytes, held + outByte);
                     byte* newCache = (byte*)Module1.initialize(newBytes);
                     Buffer.MemoryCopy(pDspMsgCache + cacheRead, newCache, newBytes, held);
-                    Module1.aqn(pDspMsgCache);
+                    Module1.FreeDspMsgCache(pDspMsgCache);
                     pDspMsgCache = newCache;
                     cacheBytes = newBytes;
                     cacheRead = 0;
@@ -132,12 +132,12 @@ namespace GarvaLix
         {
             try
             {
-                Module1.error_free((void*)pDriver);
+                Module1.FreeDifBoard((void*)pDriver);
                 pDriver = (CDifBoard*)null;
 
                 if(pDspMsgCache != null)
                 {
-                    Module1.aqn(pDspMsgCache);
+                    Module1.FreeDspMsgCache(pDspMsgCache);
                     pDspMsgCache = (byte*)null;
                 }
                 if (cs_lock != null)
@@ -206,14 +206,14 @@ namespace GarvaLix
         /// <summary>
         /// The base class sends through the Krakatoa driver, and model subclasses override this.
         /// Every path hands the message, the segment pointer and the total word count to
-        /// Module1.ahv.
+        /// Module1.SendPcMsg.
         /// </summary>
         protected virtual unsafe void Send(PCMSG * pMsg, UInt32 * pSegment,
                              int totalSegmentWord)
         {
             IDspMsgDriver driver =
                  HamClassFactoryKrakatoa.Instance.GetMsgDriverInterface();
-            Module1.ahv(pMsg, pSegment, totalSegmentWord, driver);
+            Module1.SendPcMsg(pMsg, pSegment, totalSegmentWord, driver);
         }
 
         /// <summary>
@@ -244,7 +244,7 @@ namespace GarvaLix
         {
             IDspMsgDriver driver =
                 HamClassFactoryVesuvius.Instance.GetMsgDriverInterface();
-            Module1.ahv(pMsg, pSegment, totalSegmentWord, driver);
+            Module1.SendPcMsg(pMsg, pSegment, totalSegmentWord, driver);
         }
     }
 
@@ -259,7 +259,7 @@ namespace GarvaLix
         {
             IDspMsgDriver SdmmDriver =
                 HamClassFactoryKrakatoa.Instance.GetMsgDriverInterface();
-            Module1.ahv(pMsg, pSegment, totalSegmentWord, SdmmDriver);
+            Module1.SendPcMsg(pMsg, pSegment, totalSegmentWord, SdmmDriver);
         }
 
     }
@@ -315,7 +315,7 @@ namespace GarvaLix
         {
             IDspMsgDriver driver =
                 HamClassFactoryKrakatoa.Instance.GetMsgDriverInterface();
-            Module1.ahv(pMsg, pSegment, totalSegmentWord, driver);
+            Module1.SendPcMsg(pMsg, pSegment, totalSegmentWord, driver);
         }
 
         protected DspConst.CHANNEL_TYPE channelNumber;
@@ -333,7 +333,7 @@ namespace GarvaLix
         {
             IDspMsgDriver driver =
                 HamClassFactoryVesuvius.Instance.GetMsgDriverInterface();
-            Module1.ahv(pMsg, pSegment, totalSegmentWord, driver);
+            Module1.SendPcMsg(pMsg, pSegment, totalSegmentWord, driver);
         }
     }
 
@@ -349,7 +349,7 @@ namespace GarvaLix
         {
             IDspMsgDriver driver =
                 HamClassFactoryKrakatoa.Instance.GetMsgDriverInterface();
-            Module1.ahv(pMsg, pSegment, totalSegmentWord, driver);
+            Module1.SendPcMsg(pMsg, pSegment, totalSegmentWord, driver);
         }
     }
 
@@ -438,7 +438,7 @@ namespace GarvaLix
         {
             IDspMsgDriver driver =
                 HamClassFactoryKrakatoa.Instance.GetMsgDriverInterface();
-            Module1.ahv(pMsg, pSegment, totalSegmentWord, driver);
+            Module1.SendPcMsg(pMsg, pSegment, totalSegmentWord, driver);
         }
 
         /// <summary>
@@ -514,7 +514,7 @@ namespace GarvaLix
         {
             IDspMsgDriver driver =
                 HamClassFactoryVesuvius.Instance.GetMsgDriverInterface();
-            Module1.ahv(pMsg, pSegment, totalSegmentWord, driver);
+            Module1.SendPcMsg(pMsg, pSegment, totalSegmentWord, driver);
         }
 
         public override void ReadPcMsgSegmentData(byte[] pRawData, int len)
@@ -543,7 +543,7 @@ namespace GarvaLix
         {
             IDspMsgDriver driver =
                 HamClassFactoryKrakatoa.Instance.GetMsgDriverInterface();
-            Module1.ahv(pMsg, pSegment, totalSegmentWord, driver);
+            Module1.SendPcMsg(pMsg, pSegment, totalSegmentWord, driver);
         }
 
         public override void ReadPcMsgSegmentData(byte[] pRawData, int len)

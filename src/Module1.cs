@@ -56,7 +56,7 @@ namespace GarvaLix
         /// <summary>
         /// Frees the driver's message cache.
         /// </summary>
-        public static void aqn(byte* pDspMsgCache)
+        public static void FreeDspMsgCache(byte* pDspMsgCache)
         {
             delete(pDspMsgCache);
         }
@@ -64,7 +64,7 @@ namespace GarvaLix
         /// <summary>
         /// Releases a board: its handle on the factory, then its memory.
         /// </summary>
-        public static void error_free(void* pDriver)
+        public static void FreeDifBoard(void* pDriver)
         {
             CDifBoard* board = (CDifBoard*)pDriver;
             if (board == null)
@@ -89,7 +89,7 @@ namespace GarvaLix
         /// <summary>
         /// Sends the header, with the segment's word count, followed by the segment, in one send.
         /// </summary>
-        public static void ahv(PCMSG* pMsg, UInt32* pSegment, int totalSegmentWord,
+        public static void SendPcMsg(PCMSG* pMsg, UInt32* pSegment, int totalSegmentWord,
             IDspMsgDriver driver)
         {
             PCMSG_HEADER* header = (PCMSG_HEADER*)pMsg;

@@ -85,7 +85,7 @@ namespace GarvaLix.Tests
             WatchingDriver driver = new WatchingDriver();
             PCMSG msg = new PCMSG();
             uint word = 1;
-            Module1.ahv(&msg, &word, 1, driver);
+            Module1.SendPcMsg(&msg, &word, 1, driver);
             Assert.True(driver.PendingDuringSend);
             Assert.False(HamClassFactoryKrakatoa.Instance.GetDspSystemChannel().GetAckDspPendingState());
         }
