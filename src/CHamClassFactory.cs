@@ -168,13 +168,13 @@ namespace GarvaLix
                 this.dspMsgDriver = null;
                 this.pDifBoard = null;
             }
-            this.hamFactoryCleanUp_2();
+            this.hamFactoryReleaseBoard();
         }
 
         /// <summary>
         /// Releases the board where no driver was made to own it.
         /// </summary>
-        protected virtual unsafe void hamFactoryCleanUp_2()
+        protected virtual unsafe void hamFactoryReleaseBoard()
         {
             if (this.dspMsgDriver == null)
             {
@@ -191,7 +191,7 @@ namespace GarvaLix
             }
             else
             {
-                this.hamFactoryCleanUp_2();
+                this.hamFactoryReleaseBoard();
             }                             
         }
 

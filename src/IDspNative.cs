@@ -561,12 +561,12 @@ namespace GarvaLix
             {
                 // The hardware path needs the concrete DifClass to reach its data filter. Any
                 // other IDif implementation makes this cast throw InvalidCastException.
-                var cast = ((DifClass)difClass);
-                var dspConfig = new Mobius_USB_Interface_Vesuvius.DspConfig(cast.GetDataFilter());
+                var dif = (DifClass)difClass;
+                var dspConfig = new Mobius_USB_Interface_Vesuvius.DspConfig(dif.GetDataFilter());
                 // The exec object receives the same config instance that goes into the channel, so
                 // both work on one configuration.
-                var dspExec = new Mobius_USB_Interface_Vesuvius.DspExec(cast.GetDataFilter(), dspConfig);
-                var dspQuery = new Mobius_USB_Interface_Vesuvius.DspQuery(cast.GetDataFilter());
+                var dspExec = new Mobius_USB_Interface_Vesuvius.DspExec(dif.GetDataFilter(), dspConfig);
+                var dspQuery = new Mobius_USB_Interface_Vesuvius.DspQuery(dif.GetDataFilter());
 
                 // The hardware channel keeps the requested channel index. Only the simulated
                 // variant classes fold CH2 onto CH1.
@@ -608,10 +608,10 @@ namespace GarvaLix
             else if (dataSource > 0)
             {
                 // The same DifClass cast requirement applies here as in the Vesuvius collection.
-                var cast = ((DifClass)difClass);
-                var dspConfig = new Mobius_USB_Interface_Krakatoa.DspConfig(cast.GetDataFilter());
-                var dspExec = new Mobius_USB_Interface_Krakatoa.DspExec(cast.GetDataFilter(), dspConfig);
-                var dspQuery = new Mobius_USB_Interface_Krakatoa.DspQuery(cast.GetDataFilter());
+                var dif = (DifClass)difClass;
+                var dspConfig = new Mobius_USB_Interface_Krakatoa.DspConfig(dif.GetDataFilter());
+                var dspExec = new Mobius_USB_Interface_Krakatoa.DspExec(dif.GetDataFilter(), dspConfig);
+                var dspQuery = new Mobius_USB_Interface_Krakatoa.DspQuery(dif.GetDataFilter());
 
                 dspChannel = new DspChannel((AC_ManagedDspTypes.DspConst.CHANNEL_TYPE)channelIndex, dspConfig, dspExec, dspQuery, difClass);
             }

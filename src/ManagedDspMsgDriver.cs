@@ -257,9 +257,9 @@ namespace GarvaLix
         protected override unsafe void Send(PCMSG* pMsg, UInt32* pSegment,
             int totalSegmentWord)
         {
-            IDspMsgDriver SdmmDriver =
+            IDspMsgDriver driver =
                 HamClassFactoryKrakatoa.Instance.GetMsgDriverInterface();
-            Module1.SendPcMsg(pMsg, pSegment, totalSegmentWord, SdmmDriver);
+            Module1.SendPcMsg(pMsg, pSegment, totalSegmentWord, driver);
         }
 
     }
