@@ -134,46 +134,46 @@ namespace GarvaLix
             switch (tr)
             {
                 case TRs.A1:
-                    Module1.uninitialize((void*)a1);
+                    Module1.uninitialize(a1);
                     a1 = (CMPLX*)Module1.initialize((ulong)(numSweepPoints * sizeof(CMPLX)));
                     ParseForwardReverse(parseline, a1, numSweepPoints);
                     break;
                 case TRs.A2:
-                    Module1.uninitialize((void*)a2);
+                    Module1.uninitialize(a2);
                     a2 = (CMPLX*)Module1.initialize((ulong)(numSweepPoints * sizeof(CMPLX)));
                     ParseForwardReverse(parseline, a2, numSweepPoints);
                     break;
                 
                 case TRs.B1:
-                    Module1.uninitialize((void*)b1);
+                    Module1.uninitialize(b1);
                     b1 = (CMPLX*)Module1.initialize((ulong)(numSweepPoints * sizeof(CMPLX)));
                     ParseForwardReverse(parseline, b1, numSweepPoints);
                     break;
                 
                 case TRs.B2:
-                    Module1.uninitialize((void*)b2);
+                    Module1.uninitialize(b2);
                     b2 = (CMPLX*)Module1.initialize((ulong)(numSweepPoints * sizeof(CMPLX)));
                     ParseForwardReverse(parseline, b2, numSweepPoints);
                     break;
                 
                 case TRs.B3:
-                    Module1.uninitialize((void*)b3);
+                    Module1.uninitialize(b3);
                     b3 = (CMPLX*)Module1.initialize((ulong)(numSweepPoints * sizeof(CMPLX)));
                     ParseForwardReverse(parseline, b3, numSweepPoints);                    
                     break;
                 case TRs.B4:
-                    Module1.uninitialize((void*)b4);
+                    Module1.uninitialize(b4);
                     b4 = (CMPLX*)Module1.initialize((ulong)(numSweepPoints * sizeof(CMPLX)));
                     ParseForwardReverse(parseline, b4, numSweepPoints);                    
                     break;
 
                 case TRs.A3:
-                    Module1.uninitialize((void*)a3);
+                    Module1.uninitialize(a3);
                     a3 = (CMPLX*)Module1.initialize((ulong)(numSweepPoints * sizeof(CMPLX)));
                     ParseForwardReverse(parseline, a3, numSweepPoints);
                     break;
                 case TRs.A4:
-                    Module1.uninitialize((void*)a4);
+                    Module1.uninitialize(a4);
                     a4 = (CMPLX*)Module1.initialize((ulong)(numSweepPoints * sizeof(CMPLX)));
                     ParseForwardReverse(parseline, a4, numSweepPoints);
                     break;
@@ -251,17 +251,17 @@ namespace GarvaLix
 
         public unsafe void DeleteAllPortBuffers()
         {
-            Module1.delete((void*)port1Data);
-            port1Data = (TRACE_PER_POINT*)0;
+            Module1.delete(port1Data);
+            port1Data = null;
 
-            Module1.delete((void*)port2Data);
-            port2Data = (TRACE_PER_POINT*)0;
+            Module1.delete(port2Data);
+            port2Data = null;
 
-            Module1.delete((void*)port3Data);
-            port3Data = (TRACE_PER_POINT*)0;
+            Module1.delete(port3Data);
+            port3Data = null;
 
-            Module1.delete((void*)port4Data);
-            port4Data = (TRACE_PER_POINT*)0;
+            Module1.delete(port4Data);
+            port4Data = null;
         }
 
         public unsafe TRACE_PER_POINT* CreatePortBuffer(DspConst.PORT_NUM_TYPE drivingPort,Int32 numPoints)
@@ -271,25 +271,25 @@ namespace GarvaLix
             {
                 case DspConst.PORT_NUM_TYPE.PORT_1:
                                         
-                    Module1.delete((void*)port1Data);
+                    Module1.delete(port1Data);
                     port1Data = (TRACE_PER_POINT*)Module1.initialize((ulong)(numPoints * sizeof(TRACE_PER_POINT)));
                     return port1Data;
                     
                   
                 case DspConst.PORT_NUM_TYPE.PORT_2:
-                    Module1.delete((void*)port2Data);
+                    Module1.delete(port2Data);
                     port2Data = (TRACE_PER_POINT*)Module1.initialize((ulong)(numPoints * sizeof(TRACE_PER_POINT)));
                     return port2Data;
                     
                    
                 case DspConst.PORT_NUM_TYPE.PORT_3:
-                    Module1.delete((void*)port3Data);
+                    Module1.delete(port3Data);
                     port3Data = (TRACE_PER_POINT*)Module1.initialize((ulong)(numPoints * sizeof(TRACE_PER_POINT)));
                     return port3Data;
                     
                     
                 case DspConst.PORT_NUM_TYPE.PORT_4:
-                    Module1.delete((void*)port4Data);
+                    Module1.delete(port4Data);
                     port4Data = (TRACE_PER_POINT*)Module1.initialize((ulong)(numPoints * sizeof(TRACE_PER_POINT)));
                     return port4Data; 
                     
@@ -305,20 +305,20 @@ namespace GarvaLix
             {
                     
                 case DspConst.PORT_NUM_TYPE.PORT_1:
-                    Module1.delete((void*)port1Data);
-                    port1Data = (TRACE_PER_POINT*)0;
+                    Module1.delete(port1Data);
+                    port1Data = null;
                     break;
                 case DspConst.PORT_NUM_TYPE.PORT_2:
-                    Module1.delete((void*)port2Data);
-                    port2Data = (TRACE_PER_POINT*)0;
+                    Module1.delete(port2Data);
+                    port2Data = null;
                     break;
                 case DspConst.PORT_NUM_TYPE.PORT_3:
-                    Module1.delete((void*)port3Data);
-                    port3Data = (TRACE_PER_POINT*)0;
+                    Module1.delete(port3Data);
+                    port3Data = null;
                     break;
                 case DspConst.PORT_NUM_TYPE.PORT_4:
-                    Module1.delete((void*)port4Data);
-                    port4Data = (TRACE_PER_POINT*)0;
+                    Module1.delete(port4Data);
+                    port4Data = null;
                     break;
                 default:
                     throw new Exception();
@@ -410,22 +410,22 @@ namespace GarvaLix
             {
                 try
                 {
-                    Module1.delete((void*)a1);
-                    Module1.delete((void*)a2);
-                    Module1.delete((void*)b1);
-                    Module1.delete((void*)b2);                   
-                    Module1.delete((void*)b3);
-                    Module1.delete((void*)b4);
-                    Module1.delete((void*)a4);
-                    Module1.delete((void*)a3);
-                    Module1.delete((void*)port1Data);
-                    port1Data = (TRACE_PER_POINT*)0;
-                    Module1.delete((void*)port2Data);
-                    port2Data = (TRACE_PER_POINT*)0;                   
-                    Module1.delete((void*)port3Data);
-                    port3Data = (TRACE_PER_POINT*)0;
-                    Module1.delete((void*)port4Data);
-                    port4Data = (TRACE_PER_POINT*)0;
+                    Module1.delete(a1);
+                    Module1.delete(a2);
+                    Module1.delete(b1);
+                    Module1.delete(b2);                   
+                    Module1.delete(b3);
+                    Module1.delete(b4);
+                    Module1.delete(a4);
+                    Module1.delete(a3);
+                    Module1.delete(port1Data);
+                    port1Data = null;
+                    Module1.delete(port2Data);
+                    port2Data = null;                   
+                    Module1.delete(port3Data);
+                    port3Data = null;
+                    Module1.delete(port4Data);
+                    port4Data = null;
                 }                
                 finally
                 {
@@ -484,20 +484,20 @@ namespace GarvaLix
                 {
                     channel = (DspChannel)dspChannelCollection.GetChannel(channelIndex);
                 }
-                pcMsg = (PCMSG*)0;
+                pcMsg = null;
                 try
                 {
                     if (systemMode == SystemMode.VESUVIUS_MODE)
                     {
-                        pcMsg = (PCMSG*)Module1.fill_msg_with_notused_values(channel.StartIndex, channel.StopIndex, (uint)channel.SweepCount, ((DspChannelVesuvius)channel).TracePointOffset, (int)channelIndex, (uint)(int)drivingPort, difTestClass.GetPortBuffer(drivingPort), fileNumPoints);
+                        pcMsg = Module1.fill_msg_with_notused_values(channel.StartIndex, channel.StopIndex, (uint)channel.SweepCount, ((DspChannelVesuvius)channel).TracePointOffset, channelIndex, (uint)drivingPort, difTestClass.GetPortBuffer(drivingPort), fileNumPoints);
                     }
                     else if (systemMode == SystemMode.KRAKATOA_MODE)
                     {
-                        pcMsg = (PCMSG*)Module1.fill_msg_with_notused_values(channel.StartIndex, channel.StopIndex, (uint)channel.SweepCount, ((DspChannelKrakatoa)channel).TracePointOffset, (int)channelIndex, (uint)(int)drivingPort, difTestClass.GetPortBuffer(drivingPort), fileNumPoints);
+                        pcMsg = Module1.fill_msg_with_notused_values(channel.StartIndex, channel.StopIndex, (uint)channel.SweepCount, ((DspChannelKrakatoa)channel).TracePointOffset, channelIndex, (uint)drivingPort, difTestClass.GetPortBuffer(drivingPort), fileNumPoints);
                     }
                     else
                     {
-                        pcMsg = (PCMSG*)Module1.fill_msg_with_notused_values(channel.StartIndex, channel.StopIndex, (uint)channel.SweepCount, ((DspChannel)channel).TracePointOffset, (int)channelIndex, (uint)(int)drivingPort, difTestClass.GetPortBuffer(drivingPort), fileNumPoints);
+                        pcMsg = Module1.fill_msg_with_notused_values(channel.StartIndex, channel.StopIndex, (uint)channel.SweepCount, ((DspChannel)channel).TracePointOffset, channelIndex, (uint)drivingPort, difTestClass.GetPortBuffer(drivingPort), fileNumPoints);
                     }
                 }
                 catch(System.Exception myEx)
@@ -509,11 +509,11 @@ namespace GarvaLix
 
                 if (systemMode == SystemMode.VESUVIUS_MODE)
                 {
-                    pDif = (CDifBoard*)HamClassFactoryVesuvius.Instance.GetDspDriverInterface();
+                    pDif = HamClassFactoryVesuvius.Instance.GetDspDriverInterface();
                 }
                 else if (systemMode == SystemMode.KRAKATOA_MODE)
                 {
-                    pDif = (CDifBoard*)HamClassFactoryKrakatoa.Instance.GetDspDriverInterface();
+                    pDif = HamClassFactoryKrakatoa.Instance.GetDspDriverInterface();
                 }
 
                 Module1.interrupt_from_dsp(0xA5A5U, (byte)pcMsg->data[0], pDif);

@@ -219,7 +219,7 @@ namespace GarvaLix
         /// </summary>
         public  void Cleanup()
         {
-            SegmentStreams = (List<MemoryStream>) null;
+            SegmentStreams = null;
             
         }
         /// <summary>
@@ -305,7 +305,7 @@ namespace GarvaLix
         /// <summary>
         /// isStarted belongs to each DifClass instance, and each constructor sets it to false.
         /// </summary>
-        protected static DifClass instance = (DifClass) null;
+        protected static DifClass instance = null;
         private bool isStarted = false;
         PacketController TracepacketController;
         PacketController InfoPacketController;
@@ -491,7 +491,7 @@ namespace GarvaLix
             // The parameterless form always runs in simulation mode and takes its board from the
             // Krakatoa factory.
             difBoard =
-                (void*)HamClassFactoryKrakatoa.Instance.GetDspDriverInterface();
+                HamClassFactoryKrakatoa.Instance.GetDspDriverInterface();
         }
 
         public unsafe DifClass(SystemMode systemMode)
@@ -516,12 +516,12 @@ namespace GarvaLix
             // get the HAM driver object based on system first.
             if (systemMode == SystemMode.VESUVIUS_SYSTEM_ID)
             {
-                difBoard = (void*)HamClassFactoryVesuvius.Instance.GetDspDriverInterface();
+                difBoard = HamClassFactoryVesuvius.Instance.GetDspDriverInterface();
             }
             else if (systemMode == SystemMode.KRAKATOA_SYSTEM_ID)
             {
                 difBoard =
-                 (void*)HamClassFactoryKrakatoa.Instance.GetDspDriverInterface();
+                 HamClassFactoryKrakatoa.Instance.GetDspDriverInterface();
             }
         }
 
@@ -596,19 +596,19 @@ namespace GarvaLix
                 if (TracepacketController != null)
                 {
                     TracepacketController.Cleanup();
-                    TracepacketController = (PacketController)null;
+                    TracepacketController = null;
                 }
 
                 if (InfoPacketController != null)
                 {
                     InfoPacketController.Cleanup();
-                    InfoPacketController = (PacketController)null;
+                    InfoPacketController = null;
                 }
 
                 if (QueryReturnDataPacketController != null)
                 {
                     QueryReturnDataPacketController.Cleanup();
-                    QueryReturnDataPacketController = (PacketController)null;
+                    QueryReturnDataPacketController = null;
                 }
 
                 if (dataFilter != null)
@@ -631,7 +631,7 @@ namespace GarvaLix
 
                 // Only the pointer is cleared here; the board object is not released by this
                 // class.
-                difBoard = (void*)(null);
+                difBoard = null;
             }
             catch (Exception eX)
             {
@@ -671,7 +671,7 @@ namespace GarvaLix
 
         public void Dispose()
         {
-            Dispose((bool)(true));
+            Dispose(true);
             System.GC.SuppressFinalize(this);
         }
 

@@ -10,8 +10,8 @@ namespace GarvaLix
 {
     partial class DspMsgDriver : IDspMsgDriver, IDisposable
     {
-        protected static DspMsgDriver instance = (DspMsgDriver)null;
-        protected static object driverLock = (object)null;
+        protected static DspMsgDriver instance = null;
+        protected static object driverLock = null;
 
         /// <summary>
         /// The size the message cache starts with; it grows when a send needs more room.
@@ -132,13 +132,13 @@ namespace GarvaLix
         {
             try
             {
-                Module1.FreeDifBoard((void*)pDriver);
-                pDriver = (CDifBoard*)null;
+                Module1.FreeDifBoard(pDriver);
+                pDriver = null;
 
                 if(pDspMsgCache != null)
                 {
                     Module1.FreeDspMsgCache(pDspMsgCache);
-                    pDspMsgCache = (byte*)null;
+                    pDspMsgCache = null;
                 }
                 if (cs_lock != null)
                 {
@@ -165,13 +165,13 @@ namespace GarvaLix
             Cleanup();
         }
         unsafe protected CDifBoard * pDriver;
-        unsafe protected byte* pDspMsgCache = (byte*)null;
-        unsafe protected _RTL_CRITICAL_SECTION * cs_lock = (_RTL_CRITICAL_SECTION *)null;
+        unsafe protected byte* pDspMsgCache = null;
+        unsafe protected _RTL_CRITICAL_SECTION * cs_lock = null;
 
         #region IDisposable member
         public void Dispose()
         {
-            Dispose((bool)true);
+            Dispose(true);
 
             System.GC.SuppressFinalize(this);
         }
