@@ -446,8 +446,6 @@ namespace GarvaLix
             int nChannelPoints;
 
             PCMSG* pcMsg ;
-            System.Exception myException = null;
-            myException = null;
 
             if (systemMode == SystemMode.VESUVIUS_MODE)
             {
@@ -502,8 +500,7 @@ namespace GarvaLix
                 }
                 catch(System.Exception myEx)
                 {
-                    myException = myEx;
-                    Console.WriteLine(myException.Message);
+                    Console.WriteLine(myEx.Message);
                     throw;
                 }
 
@@ -596,8 +593,7 @@ namespace GarvaLix
                 }
                 catch (System.Exception myEx)
                 {
-                    myException = myEx;
-                    Console.WriteLine(myException.Message);
+                    Console.WriteLine(myEx.Message);
                     throw;
                 }
 
