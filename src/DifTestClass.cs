@@ -513,7 +513,7 @@ namespace GarvaLix
                     pDif = HamClassFactoryKrakatoa.Instance.GetDspDriverInterface();
                 }
 
-                Module1.interrupt_from_dsp(0xA5A5U, (byte)pcMsg->data[0], pDif);
+                Module1.interrupt_from_dsp(Module1.DSP_SIGNATURE, (byte)pcMsg->data[0], pDif);
                 if (systemMode == SystemMode.VESUVIUS_MODE)
                 {
                     ((DspChannelVesuvius)channel).TracePointOffset += ((DspChannelVesuvius)channel).NumProcessPoints;

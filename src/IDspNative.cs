@@ -535,7 +535,7 @@ namespace GarvaLix
             // The loop builds exactly two channels, CH1 and CH2, by enum order. It assumes CH1 has
             // the value 0 and CH2 the value 1, because GetChannel(n) indexes the list by that
             // value.
-            for(AC_ManagedDspTypes.DspConst.CHANNEL_TYPE channelNumber = AC_ManagedDspTypes.DspConst.CHANNEL_TYPE.CH1; (int)channelNumber <= 1; channelNumber++)
+            for(AC_ManagedDspTypes.DspConst.CHANNEL_TYPE channelNumber = AC_ManagedDspTypes.DspConst.CHANNEL_TYPE.CH1; channelNumber <= AC_ManagedDspTypes.DspConst.CHANNEL_TYPE.CH2; channelNumber++)
             {
                 this.channelCollection.Add(this.CreateDspChannel((int)channelNumber, isSimulation, dataSource, difClass));
             }
@@ -586,7 +586,7 @@ namespace GarvaLix
         {
             this.channelCollection = new List<AC_IntCommonInterfaces.IDspChannel>(2);
 
-            for (AC_ManagedDspTypes.DspConst.CHANNEL_TYPE channelNumber = AC_ManagedDspTypes.DspConst.CHANNEL_TYPE.CH1; (int)channelNumber <= 1; channelNumber++)
+            for (AC_ManagedDspTypes.DspConst.CHANNEL_TYPE channelNumber = AC_ManagedDspTypes.DspConst.CHANNEL_TYPE.CH1; channelNumber <= AC_ManagedDspTypes.DspConst.CHANNEL_TYPE.CH2; channelNumber++)
             {
                 this.channelCollection.Add(this.CreateDspChannel((int)channelNumber, isSimulation, dataSource, difClass));
             }

@@ -101,9 +101,9 @@ namespace GarvaLix.Tests
             Module1.fill_msg_with_notused_values(3, 3, 0, 0, 0, 1, points, 1);
             CDifBoard* board = factory.GetDspDriverInterface();
             Module1.interrupt_from_dsp(0xA5A4U, (byte)COMMAND_TYPE.CT_INFO, board);
-            Module1.interrupt_from_dsp(0xA5A5U, (byte)COMMAND_TYPE.CT_INFO, board);
-            Module1.interrupt_from_dsp(0xA5A5U, (byte)COMMAND_TYPE.CT_PASS_THROUGH_READ, board);
-            Module1.interrupt_from_dsp(0xA5A5U, (byte)COMMAND_TYPE.CT_DATA_TRACE, board);
+            Module1.interrupt_from_dsp(Module1.DSP_SIGNATURE, (byte)COMMAND_TYPE.CT_INFO, board);
+            Module1.interrupt_from_dsp(Module1.DSP_SIGNATURE, (byte)COMMAND_TYPE.CT_PASS_THROUGH_READ, board);
+            Module1.interrupt_from_dsp(Module1.DSP_SIGNATURE, (byte)COMMAND_TYPE.CT_DATA_TRACE, board);
 
             Assert.Equal(new[] { "info 3", "query", "trace" }, raised);
         }
